@@ -1,0 +1,150 @@
+using System;
+using System.Linq;
+using System.Web;
+using System.Web.Script.Serialization;
+using ActiveMqUtils;
+using System.Threading;
+
+namespace FlyComet
+{
+    public class AsyncRequest
+    {
+        AsyncRequestState _asyncRequestState;
+        String _command;
+        private static readonly log4net.ILog log = log4net.LogManager.GetLogger(typeof(AsyncRequest).Name);
+
+        public AsyncRequest(AsyncRequestState ars)
+        {
+            _asyncRequestState = ars;
+        }
+
+        public void ProcessRequest()
+        {
+            string cmd = _asyncRequestState.Context.Request["command"];
+
+            _command = cmd.ToLower();
+
+            LiveMessage lm = new LiveMessage();
+
+            String requestId = "";
+            String Channel = "";
+
+            JavaScriptSerializer js1 = new JavaScriptSerializer();
+
+            switch (_command)
+            {
+                case "connect":
+                    {
+                        lm.RequestId = System.Guid.NewGuid().ToString();
+                        lm.StatusCode = 0;
+                        lm.StatusDescription = "Id Generated Successfully";
+                        lm.Message = lm.RequestId;
+                        break;
+                    }
+                case "disconnect":
+                    {
+                        requestId = _asyncRequestState.Context.Request["requestkey"];
+                        lm.RequestId = requestId;
+                        lm.StatusCode = 0;
+                        lm.StatusDescription = "Disconnected Successfully";
+                        lm.Message = string.Format("Disconnected for {0} successfully", requestId);
+                        break;
+                    }
+                case "subscribe":
+                    {
+                        requestId = _asyncRequestState.Context.Request["requestkey"];
+                        Channel = _asyncRequestState.Context.Request["channel"];
+                        log.Debug(string.Format("Subscribe request received for Requestid: {0}, channel:{1}", requestId, Channel));
+                        if (String.IsNullOrEmpty(requestId) == false && String.IsNullOrEmpty(Channel) == false)
+                        {
+                            LiveMessageAggregator.SubscribeTopic(Channel, requestId);
+
+                            lm.RequestId = requestId;
+                            lm.StatusCode = 0;
+                            lm.StatusDescription = "Subscribe success";
+                            lm.Message = string.Format("{0} Subscribed for {1} successfully", Channel, requestId);
+                        }
+                        else
+                        {
+                            return;
+                        }
+                        break;
+                    }
+                case "unsubscribe":
+                    {
+                        requestId = _asyncRequestState.Context.Request["requestkey"];
+                        Channel = _asyncRequestState.Context.Request["channel"];
+                        log.Debug(string.Format("UnSubscribe request received for Requestid: {0}, channel:{1}", requestId, Channel));
+                        if (String.IsNullOrEmpty(requestId) == false && String.IsNullOrEmpty(Channel) == false)
+                        {
+                            LiveMessageAggregator.UnsubscribeTopic(Channel, requestId);
+
+                            lm.RequestId = requestId;
+                            lm.StatusCode = 0;
+                            lm.StatusDescription = "Unsubscribe success";
+                            lm.Message = string.Format("{0} Unsubscribed for {1} successfully", Channel, requestId);
+                        }
+                        else
+                        {
+                            return;
+                        }
+                        break;
+                    }
+                case "post":
+                    {
+                        requestId = _asyncRequestState.Context.Request["requestkey"];
+                        string message = System.Web.HttpUtility.UrlDecode(_asyncRequestState.Context.Request["message"]);
+
+                        LiveMessageAggregator.PushMessage(message);
+
+                        lm.RequestId = requestId;
+                        lm.StatusCode = 0;
+                        lm.StatusDescription = "Posted Successfully";
+                        lm.Message = "Posted Successfully";
+                        break;
+                    }
+                case "receive":
+                    {
+                        int i = 0;
+                        requestId = _asyncRequestState.Context.Request["requestkey"];
+                        log.Debug(string.Format("Receive request received for Requestid: {0}", requestId));
+
+                        if (String.IsNullOrEmpty(requestId) == true)
+                        {
+                            return;
+                        }
+
+                        var always = LiveMessageAggregator.GetPendingMessages(requestId);
+
+                        ManualResetEvent ErrorOccuredEvent = new ManualResetEvent(false);
+
+                        while (always.Count <= 0 && i <= 5)
+                        {
+                            ErrorOccuredEvent.WaitOne(3000);
+                            always = LiveMessageAggregator.GetPendingMessages(requestId);
+                            i++;
+                        }
+
+                        ErrorOccuredEvent.Close();
+
+                        i = 0;
+
+                        var finalstr = js1.Serialize(always);
+
+                        lm.RequestId = requestId;
+                        lm.StatusCode = (always.Count > 0 ? 0 : 1);
+                        lm.StatusDescription = (always.Count <= 0 ? "No Data Found" : "Success");
+                        lm.Message = finalstr;
+
+                        break;
+                    }
+            }
+
+            String jm = js1.Serialize(lm);
+
+            _asyncRequestState.Context.Response.Output.Write(jm);
+
+            _asyncRequestState.CompleteRequest();
+        }
+    }
+}
