@@ -66,7 +66,7 @@ namespace FlyComet
                         }
                         else
                         {
-                            return;
+                            break;
                         }
                         break;
                     }
@@ -86,7 +86,7 @@ namespace FlyComet
                         }
                         else
                         {
-                            return;
+                            break;
                         }
                         break;
                     }
@@ -111,7 +111,7 @@ namespace FlyComet
 
                         if (String.IsNullOrEmpty(requestId) == true)
                         {
-                            return;
+                            break;
                         }
 
                         var always = LiveMessageAggregator.GetPendingMessages(requestId);

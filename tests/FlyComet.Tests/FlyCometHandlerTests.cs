@@ -1,0 +1,95 @@
+using System;
+using System.Diagnostics;
+using System.Web;
+using Xunit;
+
+namespace FlyComet.Tests
+{
+    public class FlyCometHandlerTests
+    {
+        const string Handler = "FlyCometHandler.ashx";
+
+        [Fact]
+        public void ConnectReturnsANewKey()
+        {
+            var reply = Server.Get(Handler, "command=connect");
+
+            Assert.Equal(0, (int)reply["StatusCode"]);
+            Assert.Equal((string)reply["RequestId"], (string)reply["Message"]);
+            Assert.NotEqual((string)reply["RequestId"], Server.Connect(Handler));
+        }
+
+        [Fact]
+        public void PostedMessageReachesSubscriberOnceAndStopsAfterUnsubscribe()
+        {
+            string key = Server.Connect(Handler), channel = Server.NewChannel();
+            Server.Get(Handler, "command=subscribe&requestkey=" + key + "&channel=" + channel);
+            Post(Server.Message(channel, "first"));
+
+            var messages = Server.Received(Server.Get(Handler, "command=receive&requestkey=" + key));
+            Assert.Single(messages);
+            Assert.Equal(channel, (string)messages[0]["Channel"]);
+            Assert.Equal("first", (string)messages[0]["MessageData"]);
+
+            Server.Get(Handler, "command=unsubscribe&requestkey=" + key + "&channel=" + channel);
+            Post(Server.Message(channel, "second"));
+            var reply = Server.Get(Handler, "command=receive&requestkey=" + key);
+            Assert.Equal(1, (int)reply["StatusCode"]);
+            Assert.Equal("No Data Found", (string)reply["StatusDescription"]);
+            Assert.Equal("[]", (string)reply["Message"]);
+        }
+
+        [Fact]
+        public void DisconnectAnswersForTheKey()
+        {
+            string key = Server.Connect(Handler);
+
+            var reply = Server.Get(Handler, "command=disconnect&requestkey=" + key);
+
+            Assert.Equal(0, (int)reply["StatusCode"]);
+            Assert.Equal(key, (string)reply["RequestId"]);
+        }
+
+        [Fact]
+        public void RequestWithoutCommandIsRefused()
+        {
+            Assert.Equal(-1, (int)Server.Get(Handler, "requestkey=x")["StatusCode"]);
+        }
+
+        [Theory]
+        [InlineData("command=subscribe&requestkey=x")]
+        [InlineData("command=unsubscribe&channel=x")]
+        [InlineData("command=receive")]
+        public void RequestMissingKeyOrChannelStillGetsAReply(string query)
+        {
+            var reply = Server.Get(Handler, query);
+
+            Assert.Null((string)reply["RequestId"]);
+        }
+
+        [Fact]
+        public void PublisherDeliversItsMessageToChannel1111()
+        {
+            string key = Server.Connect(Handler);
+            Server.Get(Handler, "command=subscribe&requestkey=" + key + "&channel=1111");
+
+            var publisher = Process.Start(new ProcessStartInfo("mono", "FlyPublisher.exe")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory
+            });
+            string output = publisher.StandardOutput.ReadToEnd();
+            publisher.WaitForExit();
+            Assert.StartsWith("OK", output);
+
+            var messages = Server.Received(Server.Get(Handler, "command=receive&requestkey=" + key));
+            Assert.Contains(messages, m => ((string)m["MessageData"]).StartsWith("Sample Message from publisher"));
+        }
+
+        static void Post(string message)
+        {
+            Server.Get(Handler, "command=post&message=" + HttpUtility.UrlEncode(message));
+        }
+    }
+}
