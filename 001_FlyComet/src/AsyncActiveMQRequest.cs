@@ -68,7 +68,7 @@ namespace FlyComet
                         }
                         else
                         {
-                            return;
+                            break;
                         }
                         break;
                     }
@@ -88,7 +88,7 @@ namespace FlyComet
                         }
                         else
                         {
-                            return;
+                            break;
                         }
                         break;
                     }
@@ -100,7 +100,7 @@ namespace FlyComet
 
                         if (String.IsNullOrEmpty(requestId) == true)
                         {
-                            return;
+                            break;
                         }
 
                         var always = ActiveMQSubscriber.GetPendingMessages(requestId);
@@ -122,7 +122,7 @@ namespace FlyComet
 
                         lm.RequestId = requestId;
                         lm.StatusCode = (always.Count > 0 ? 0 : 1);
-                        lm.StatusDescription = "No Data Found";
+                        lm.StatusDescription = (always.Count <= 0 ? "No Data Found" : "Success");
                         lm.Message = finalstr;
 
                         break;

@@ -35,7 +35,7 @@ namespace FlyComet
 
             AsyncRequestState ars = new AsyncRequestState(ctx, cb, obj);
 
-            AsyncRequest request = new AsyncRequest(ars);
+            AsyncActiveMQRequest request = new AsyncActiveMQRequest(ars);
 
             ThreadStart ts = new ThreadStart(request.ProcessRequest);
             var thread = new Thread(ts);
