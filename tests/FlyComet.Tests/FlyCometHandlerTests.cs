@@ -1,6 +1,5 @@
 using System;
 using System.Diagnostics;
-using System.Web;
 using Xunit;
 
 namespace FlyComet.Tests
@@ -24,7 +23,7 @@ namespace FlyComet.Tests
         {
             string key = Server.Connect(Handler), channel = Server.NewChannel();
             Server.Get(Handler, "command=subscribe&requestkey=" + key + "&channel=" + channel);
-            Post(Server.Message(channel, "first"));
+            Server.Post(Server.Message(channel, "first"));
 
             var messages = Server.Received(Server.Get(Handler, "command=receive&requestkey=" + key));
             Assert.Single(messages);
@@ -32,7 +31,7 @@ namespace FlyComet.Tests
             Assert.Equal("first", (string)messages[0]["MessageData"]);
 
             Server.Get(Handler, "command=unsubscribe&requestkey=" + key + "&channel=" + channel);
-            Post(Server.Message(channel, "second"));
+            Server.Post(Server.Message(channel, "second"));
             var reply = Server.Get(Handler, "command=receive&requestkey=" + key);
             Assert.Equal(1, (int)reply["StatusCode"]);
             Assert.Equal("No Data Found", (string)reply["StatusDescription"]);
@@ -85,11 +84,6 @@ namespace FlyComet.Tests
 
             var messages = Server.Received(Server.Get(Handler, "command=receive&requestkey=" + key));
             Assert.Contains(messages, m => ((string)m["MessageData"]).StartsWith("Sample Message from publisher"));
-        }
-
-        static void Post(string message)
-        {
-            Server.Get(Handler, "command=post&message=" + HttpUtility.UrlEncode(message));
         }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Net;
+using System.Web;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -25,6 +26,11 @@ namespace FlyComet.Tests
         public static string Connect(string handler)
         {
             return (string)Get(handler, "command=connect")["RequestId"];
+        }
+
+        public static void Post(string message)
+        {
+            Get("FlyCometHandler.ashx", "command=post&message=" + HttpUtility.UrlEncode(message));
         }
 
         public static string Message(string channel, string data)
