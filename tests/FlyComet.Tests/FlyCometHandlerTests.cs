@@ -56,12 +56,15 @@ namespace FlyComet.Tests
         }
 
         [Theory]
-        [InlineData("command=subscribe&requestkey=x")]
-        [InlineData("command=unsubscribe&channel=x")]
-        [InlineData("command=receive")]
-        public void RequestMissingKeyOrChannelStillGetsAReply(string query)
+        [InlineData(Handler, "command=subscribe&requestkey=x")]
+        [InlineData(Handler, "command=unsubscribe&channel=x")]
+        [InlineData(Handler, "command=receive")]
+        [InlineData("AsyncPollingHandler.ashx", "command=subscribe&requestkey=x")]
+        [InlineData("AsyncPollingHandler.ashx", "command=unsubscribe&channel=x")]
+        [InlineData("AsyncPollingHandler.ashx", "command=receive")]
+        public void RequestMissingKeyOrChannelStillGetsAReply(string handler, string query)
         {
-            var reply = Server.Get(Handler, query);
+            var reply = Server.Get(handler, query);
 
             Assert.Null((string)reply["RequestId"]);
         }

@@ -44,6 +44,7 @@ namespace FlyComet.Tests
         public static JArray Received(JObject reply)
         {
             Assert.Equal(0, (int)reply["StatusCode"]);
+            Assert.Equal("Success", (string)reply["StatusDescription"]);
             return JArray.Parse((string)reply["Message"]);
         }
 
