@@ -90,9 +90,10 @@ namespace FlyComet
                         RequestedTopics[channel] = new List<string>();
                     }
 
-                    RequestedTopics[channel].Add(requestid);
+                    if (!RequestedTopics[channel].Contains(requestid))
+                        RequestedTopics[channel].Add(requestid);
+                    LastConnected[requestid] = DateTime.Now;
                 }
-                LastConnected[requestid] = DateTime.Now;
 
                 log.Info(string.Format("Subscribed for {0} from {1}", channel, requestid));
 
@@ -119,8 +120,8 @@ namespace FlyComet
                         if (RequestedTopics[channel].Count <= 0)
                             RequestedTopics.Remove(channel);
                     }
+                    LastConnected[requestid] = DateTime.Now;
                 }
-                LastConnected[requestid] = DateTime.Now;
 
                 log.Info(string.Format("Unsubscribed from {0} for {1}", channel, requestid));
 
@@ -138,15 +139,21 @@ namespace FlyComet
             try
             {
                 List<String> li = new List<String>();
-                li.AddRange(LastConnected.Keys);
-                foreach (var reqid in li)
+                lock (lockRequestObject)
                 {
-                    var dt = LastConnected[reqid];
-                    if (dt.AddMinutes(10) < DateTime.Now)
+                    li.AddRange(LastConnected.Keys);
+                    foreach (var reqid in li)
                     {
-                        RemoveRequestId(reqid);
-                        LastConnected.Remove(reqid);
-
+                        var dt = LastConnected[reqid];
+                        if (dt.AddMinutes(10) < DateTime.Now)
+                        {
+                            RemoveRequestId(reqid);
+                            LastConnected.Remove(reqid);
+                            lock (lockMessageObject)
+                            {
+                                Messages.Remove(reqid);
+                            }
+                        }
                     }
                 }
                 log.Error(string.Format("Cleared unused requests."));
@@ -189,12 +196,16 @@ namespace FlyComet
         public static List<JMSMessage> GetPendingMessages(string requestid)
         {
             List<JMSMessage> arrmsgs = new List<JMSMessage>();
-            if (Messages.ContainsKey(requestid) != false && Messages[requestid] != null)
+            lock (lockRequestObject)
             {
-                arrmsgs.AddRange(Messages[requestid]);
+                LastConnected[requestid] = DateTime.Now;
             }
             lock (lockMessageObject)
             {
+                if (Messages.ContainsKey(requestid) != false && Messages[requestid] != null)
+                {
+                    arrmsgs.AddRange(Messages[requestid]);
+                }
                 Messages.Remove(requestid);
             }
             return arrmsgs;
@@ -215,18 +226,21 @@ namespace FlyComet
                 if (msg == null || String.IsNullOrEmpty(msg.Channel))
                     return;
 
-                if (RequestedTopics.ContainsKey(msg.Channel) == false)
-                    return;
-
-                foreach (var requestid in RequestedTopics[msg.Channel])
+                lock (lockRequestObject)
                 {
-                    lock (lockMessageObject)
+                    if (RequestedTopics.ContainsKey(msg.Channel) == false)
+                        return;
+
+                    foreach (var requestid in RequestedTopics[msg.Channel])
                     {
-                        if (!Messages.ContainsKey(requestid) || Messages[requestid] == null)
+                        lock (lockMessageObject)
                         {
-                            Messages[requestid] = new List<JMSMessage>();
+                            if (!Messages.ContainsKey(requestid) || Messages[requestid] == null)
+                            {
+                                Messages[requestid] = new List<JMSMessage>();
+                            }
+                            Messages[requestid].Add(msg);
                         }
-                        Messages[requestid].Add(msg);
                     }
                 }
             }

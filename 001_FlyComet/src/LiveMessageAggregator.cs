@@ -52,19 +52,21 @@ namespace FlyComet
             {
                 lock (lockRequestObject)
                 {
-                    // A channel's list is created on its first subscriber. Adding the same request
-                    // twice stores it twice, so it then receives each message twice.
+                    // A channel's list is created on its first subscriber. A request already
+                    // subscribed is not added again, so it receives each message once.
                     if (!RequestedTopics.ContainsKey(channel) || RequestedTopics[channel] == null)
                     {
                         RequestedTopics[channel] = new List<string>();
                     }
 
-                    RequestedTopics[channel].Add(requestid);
+                    if (!RequestedTopics[channel].Contains(requestid))
+                        RequestedTopics[channel].Add(requestid);
+
+                    // Every subscribe refreshes this request's idle timer, which ClearUnusedRequests
+                    // checks.
+                    LastConnected[requestid] = DateTime.Now;
                 }
 
-                // Every subscribe refreshes this request's idle timer, which ClearUnusedRequests
-                // checks.
-                LastConnected[requestid] = DateTime.Now;
                 log.Info(String.Format("Subscribed for {0} from {1}", channel, requestid));
                 return true;
             }
@@ -104,10 +106,11 @@ namespace FlyComet
                         if (RequestedTopics[channel].Count <= 0)
                             RequestedTopics.Remove(channel);
                     }
+
+                    // Unsubscribing still counts as activity and pushes back this request's expiry.
+                    LastConnected[requestid] = DateTime.Now;
                 }
 
-                // Unsubscribing still counts as activity and pushes back this request's expiry.
-                LastConnected[requestid] = DateTime.Now;
                 log.Info(String.Format("Unsubscribed from {0} for {1}", channel, requestid));
                 return true;
             }
@@ -128,21 +131,29 @@ namespace FlyComet
             try
             {
                 var allrequestedkeys = new List<String>();
-                // Snapshots the keys first, because removing entries from a Dictionary while
-                // enumerating it would throw.
-                allrequestedkeys.AddRange(LastConnected.Keys);
-                foreach (var reqid in allrequestedkeys)
+                // The sweep holds the request lock, so subscribes and receives wait for it.
+                lock (lockRequestObject)
                 {
-                    var val = LastConnected[reqid];
-                    // A request expires once its last subscribe or unsubscribe is more than ten
-                    // minutes old. For example, a request last seen at 12:00 is dropped by the
-                    // first sweep after 12:10. With the ten-minute timer period, an idle request
-                    // can therefore stay for close to twenty minutes.
-                    if (val.AddMinutes(10) < DateTime.Now)
+                    // Snapshots the keys first, because removing entries from a Dictionary while
+                    // enumerating it would throw.
+                    allrequestedkeys.AddRange(LastConnected.Keys);
+                    foreach (var reqid in allrequestedkeys)
                     {
-                        //requestid is not used in last 10 mins. Clearing.
-                        RemoveRequestId(reqid);
-                        LastConnected.Remove(reqid);
+                        var val = LastConnected[reqid];
+                        // A request expires once its last subscribe, unsubscribe or receive is more
+                        // than ten minutes old. For example, a request last seen at 12:00 is dropped
+                        // by the first sweep after 12:10. With the ten-minute timer period, an idle
+                        // request can therefore stay for close to twenty minutes.
+                        if (val.AddMinutes(10) < DateTime.Now)
+                        {
+                            //requestid is not used in last 10 mins. Clearing.
+                            RemoveRequestId(reqid);
+                            LastConnected.Remove(reqid);
+                            lock (lockMessageObject)
+                            {
+                                Messages.Remove(reqid);
+                            }
+                        }
                     }
                 }
                 log.Error(String.Format("Cleared unused requests."));
@@ -165,8 +176,7 @@ namespace FlyComet
             try
             {
                 var allrequestedkeys = new List<String>();
-                // The key snapshot is taken outside the lock, so a topic can disappear before it
-                // is visited. The ContainsKey check below handles that case.
+                // The sweep that calls this holds the request lock, so the key snapshot is safe.
                 allrequestedkeys.AddRange(RequestedTopics.Keys);
 
                 foreach (var topic in allrequestedkeys)
@@ -208,6 +218,11 @@ namespace FlyComet
         public static List<JMSMessage> GetPendingMessages(string requestid)
         {
             var returnlstmessage = new List<JMSMessage>();
+            // Each receive counts as activity and pushes back this request's expiry.
+            lock (lockRequestObject)
+            {
+                LastConnected[requestid] = DateTime.Now;
+            }
             lock (lockMessageObject)
             {
                 if (Messages.ContainsKey(requestid) && Messages[requestid] != null)
@@ -240,24 +255,26 @@ namespace FlyComet
                 if (jmsmessage == null || string.IsNullOrEmpty(jmsmessage.Channel))
                     return;
 
-                //we dont have such channel
-                if (!RequestedTopics.ContainsKey(jmsmessage.Channel))
-                    return;
-
-                // Walks the channel's request list while holding only the message lock, not the
-                // request lock, so the list can change during this loop. If it does, List
-                // enumeration throws, and the catch below then logs the message as invalid.
-                foreach (var reqid in RequestedTopics[jmsmessage.Channel])
+                // Walks the channel's request list under the request lock, so subscribes and
+                // unsubscribes wait until every subscriber has the message.
+                lock (lockRequestObject)
                 {
-                    lock (lockMessageObject)
+                    //we dont have such channel
+                    if (!RequestedTopics.ContainsKey(jmsmessage.Channel))
+                        return;
+
+                    foreach (var reqid in RequestedTopics[jmsmessage.Channel])
                     {
-                        // The queue for a request is created lazily on its first message. Every
-                        // subscriber of the channel gets the same JMSMessage instance.
-                        if (!Messages.ContainsKey(reqid) || Messages[reqid] == null)
+                        lock (lockMessageObject)
                         {
-                            Messages[reqid] = new List<JMSMessage>();
+                            // The queue for a request is created lazily on its first message. Every
+                            // subscriber of the channel gets the same JMSMessage instance.
+                            if (!Messages.ContainsKey(reqid) || Messages[reqid] == null)
+                            {
+                                Messages[reqid] = new List<JMSMessage>();
+                            }
+                            Messages[reqid].Add(jmsmessage);
                         }
-                        Messages[reqid].Add(jmsmessage);
                     }
                 }
             }

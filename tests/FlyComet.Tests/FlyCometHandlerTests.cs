@@ -39,6 +39,19 @@ namespace FlyComet.Tests
         }
 
         [Fact]
+        public void ReceiveKeepsTheSubscriptionsFromExpiring()
+        {
+            string key = Server.NewChannel();
+            LiveMessageAggregator.SubscribeTopic(Server.NewChannel(), key);
+            LiveMessageAggregator.LastConnected[key] = DateTime.Now.AddMinutes(-11);
+
+            LiveMessageAggregator.GetPendingMessages(key);
+
+            // The ten-minute sweep drops the subscriptions of a request idle for over ten minutes.
+            Assert.True(LiveMessageAggregator.LastConnected[key].AddMinutes(10) > DateTime.Now);
+        }
+
+        [Fact]
         public void DisconnectAnswersForTheKey()
         {
             string key = Server.Connect(Handler);
