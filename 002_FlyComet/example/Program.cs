@@ -17,7 +17,13 @@ namespace FlyCometExample
             Application.Current.Host.Source = new Uri("http://localhost:49999/FlyCometExample.html");
 
             var flyComet = new FlyCometSilverlight(new UserControl());
-            flyComet.Connected += connected => flyComet.Subscribe(channel);
+            flyComet.Connected += connected =>
+            {
+                if (connected)
+                    flyComet.Subscribe(channel);
+                else
+                    Console.WriteLine("Could not connect to the server.");
+            };
             flyComet.LiveUpdateReceived += message => Console.WriteLine(message);
             flyComet.Connect();
 

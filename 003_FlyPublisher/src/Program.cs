@@ -44,6 +44,7 @@ namespace FlyPublisher
             Stream s = response.GetResponseStream();
             StreamReader reader = new StreamReader(s);
             Console.WriteLine(reader.ReadToEnd());
+            response.Close();
         }
     }
 }

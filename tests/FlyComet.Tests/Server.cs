@@ -14,6 +14,12 @@ namespace FlyComet.Tests
     {
         public const string Url = "http://localhost:49999/";
 
+        static Server()
+        {
+            // The tests hold long polls side by side, which two connections a host would queue.
+            ServicePointManager.DefaultConnectionLimit = 20;
+        }
+
         public static JObject Get(string handler, string query)
         {
             var request = (HttpWebRequest)WebRequest.Create(Url + handler + "?" + query);

@@ -47,9 +47,10 @@ namespace FlyComet.Silverlight
         {
             try
             {
-                // The ping only starts a poll when none has started in the last 15 seconds, so a
-                // broken poll chain gets restarted.
-                if (isConnected && (DateTime.Now > (LastRequestTime.AddSeconds(15))))
+                // The ping only starts a poll when none has started in the last 30 seconds, longer
+                // than the server holds a poll (about 18 seconds), so a broken poll chain gets
+                // restarted and a pending poll gets no twin.
+                if (isConnected && (DateTime.Now > (LastRequestTime.AddSeconds(30))))
                 {
                     RequestUpdates();
                 }
@@ -77,6 +78,8 @@ namespace FlyComet.Silverlight
 
         public bool DisConnect()
         {
+            // No poll starts after this, neither from a reply nor from the timer.
+            isConnected = false;
             control.Dispatcher.BeginInvoke(() =>
             {
                 // disconnect
@@ -146,14 +149,14 @@ namespace FlyComet.Silverlight
                             Application.Current.Host.Source.AbsoluteUri.Remove(position + 1),
                             command,
                             flycometClientId,
-                            topic);
+                            Uri.EscapeDataString(topic));
                     break;
                 case "unsubscribe":
                     handlerURL = string.Format("{0}FlyCometHandler.ashx?command={1}&requestkey={2}&channel={3}",
                             Application.Current.Host.Source.AbsoluteUri.Remove(position + 1),
                             command,
                             flycometClientId,
-                            topic);
+                            Uri.EscapeDataString(topic));
                     break;
                 case "receive":
                     handlerURL = string.Format("{0}FlyCometHandler.ashx?command={1}&requestkey={2}",
@@ -195,22 +198,25 @@ namespace FlyComet.Silverlight
                 }
                 else if (httpRequest.RequestUri.AbsoluteUri.Contains("command=connect"))
                 {
-                    // A connect reply is accepted whatever its StatusCode.
-                    isConnected = true;
+                    // A connect reply is accepted only with StatusCode 0.
+                    isConnected = liveMessage.StatusCode == 0;
                     //store the received key
                     flycometClientId = liveMessage.RequestId;
 
                     if (Connected != null)
-                        Connected(true);
+                        Connected(isConnected);
                 }
 
             }
             catch (Exception exception)
             {
+                // A connect that fails, or whose reply is not a LiveMessage, raises Connected(false).
+                if (((HttpWebRequest)asynchronousResult.AsyncState).RequestUri.AbsoluteUri.Contains("command=connect") && Connected != null)
+                    Connected(false);
             }
 
-            // Runs after every reply, and also after failures, which are swallowed above; this
-            // keeps the poll chain going, but only once connected and more than 2 seconds after
+            // Runs after every reply, and also after failures, which only a connect reports above;
+            // this keeps the poll chain going, but only once connected and more than 2 seconds after
             // the last poll started.
             if (isConnected && (DateTime.Now > (LastRequestTime.AddSeconds(2))))
                 RequestUpdates();
