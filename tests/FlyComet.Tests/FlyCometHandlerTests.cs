@@ -41,7 +41,7 @@ namespace FlyComet.Tests
         [Fact]
         public void ReceiveKeepsTheSubscriptionsFromExpiring()
         {
-            string key = Server.NewChannel();
+            string key = Guid.NewGuid().ToString();
             LiveMessageAggregator.SubscribeTopic(Server.NewChannel(), key);
             LiveMessageAggregator.LastConnected[key] = DateTime.Now.AddMinutes(-11);
 
