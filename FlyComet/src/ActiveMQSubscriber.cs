@@ -36,22 +36,22 @@ namespace FlyComet
 
         static ActiveMQSubscriber()
         {
-            String strtemp = ConfigurationManager.AppSettings["JMSBROKERURI"];
-            String strtemp1 = ConfigurationManager.AppSettings["JMSCOMETTOPIC"];
-            if (String.IsNullOrEmpty(strtemp) == false)
-                ActiveMQBroker = strtemp;
-            if (String.IsNullOrEmpty(strtemp1) == false)
-                topicName = strtemp1;
+            String brokerUri = ConfigurationManager.AppSettings["JMSBROKERURI"];
+            String cometTopic = ConfigurationManager.AppSettings["JMSCOMETTOPIC"];
+            if (String.IsNullOrEmpty(brokerUri) == false)
+                ActiveMQBroker = brokerUri;
+            if (String.IsNullOrEmpty(cometTopic) == false)
+                topicName = cometTopic;
 
             ConnectToActiveMq();
-            timer = new Timer(new TimerCallback(timercallbck));
+            timer = new Timer(new TimerCallback(Timer_Elapsed));
 
             timer.Change(10 * OneMin, 10 * OneMin);
 
 
         }
 
-        private static void timercallbck(Object objj)
+        private static void Timer_Elapsed(Object state)
         {
             ClearUnusedRequests();
         }
@@ -60,9 +60,7 @@ namespace FlyComet
         {
             try
             {
-                Random r = new Random();
-                int ii = r.Next();
-                string subscriberName = string.Format("Fly{0}Comet", ii);
+                string subscriberName = string.Format("Fly{0}Comet", new Random().Next());
 
                 subscriber = new NonDurableTopicSubscriber(topicName, ActiveMQBroker, subscriberName);
                 subscriber.OnMessageReceived -= subscriber_OnMessageReceived;
@@ -138,11 +136,11 @@ namespace FlyComet
         {
             try
             {
-                List<String> li = new List<String>();
+                List<String> requestIds = new List<String>();
                 lock (lockRequestObject)
                 {
-                    li.AddRange(LastConnected.Keys);
-                    foreach (var reqid in li)
+                    requestIds.AddRange(LastConnected.Keys);
+                    foreach (var reqid in requestIds)
                     {
                         var dt = LastConnected[reqid];
                         if (dt.AddMinutes(10) < DateTime.Now)
@@ -168,9 +166,9 @@ namespace FlyComet
         {
             try
             {
-                List<String> li = new List<String>();
-                li.AddRange(RequestedTopics.Keys);
-                foreach (var channel in li)
+                List<String> channels = new List<String>();
+                channels.AddRange(RequestedTopics.Keys);
+                foreach (var channel in channels)
                 {
                     lock (lockRequestObject)
                     {
@@ -195,7 +193,7 @@ namespace FlyComet
 
         public static List<JMSMessage> GetPendingMessages(string requestid)
         {
-            List<JMSMessage> arrmsgs = new List<JMSMessage>();
+            List<JMSMessage> pendingMessages = new List<JMSMessage>();
             lock (lockRequestObject)
             {
                 LastConnected[requestid] = DateTime.Now;
@@ -204,11 +202,11 @@ namespace FlyComet
             {
                 if (Messages.ContainsKey(requestid) != false && Messages[requestid] != null)
                 {
-                    arrmsgs.AddRange(Messages[requestid]);
+                    pendingMessages.AddRange(Messages[requestid]);
                 }
                 Messages.Remove(requestid);
             }
-            return arrmsgs;
+            return pendingMessages;
         }
 
         private static void subscriber_OnMessageReceived(string strmsg)

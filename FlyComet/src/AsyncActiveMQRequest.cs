@@ -103,26 +103,26 @@ namespace FlyComet
                             break;
                         }
 
-                        var always = ActiveMQSubscriber.GetPendingMessages(requestId);
+                        var messages = ActiveMQSubscriber.GetPendingMessages(requestId);
 
-                        ManualResetEvent ErrorOccuredEvent = new ManualResetEvent(false);
+                        ManualResetEvent waitEvent = new ManualResetEvent(false);
 
-                        while (always.Count <= 0 && i <= 5)
+                        while (messages.Count <= 0 && i <= 5)
                         {
-                            ErrorOccuredEvent.WaitOne(3000);
-                            always = ActiveMQSubscriber.GetPendingMessages(requestId);
+                            waitEvent.WaitOne(3000);
+                            messages = ActiveMQSubscriber.GetPendingMessages(requestId);
                             i++;
                         }
 
-                        ErrorOccuredEvent.Close();
+                        waitEvent.Close();
 
                         i = 0;
 
-                        var finalstr = js1.Serialize(always);
+                        var finalstr = js1.Serialize(messages);
 
                         lm.RequestId = requestId;
-                        lm.StatusCode = (always.Count > 0 ? 0 : 1);
-                        lm.StatusDescription = (always.Count <= 0 ? "No Data Found" : "Success");
+                        lm.StatusCode = (messages.Count > 0 ? 0 : 1);
+                        lm.StatusDescription = (messages.Count <= 0 ? "No Data Found" : "Success");
                         lm.Message = finalstr;
 
                         break;

@@ -22,13 +22,13 @@ namespace FlyComet
 
         static LiveMessageAggregator()
         {
-            timer = new System.Threading.Timer(timercallbck);
+            timer = new System.Threading.Timer(Timer_Elapsed);
             // The first sweep runs ten minutes after the type is first used, and later sweeps run
             // every ten minutes after that.
             timer.Change(OneMin * 10, OneMin * 10);
         }
 
-        static void timercallbck(object objj)
+        static void Timer_Elapsed(object state)
         {
             ClearUnusedRequests();
         }
@@ -207,17 +207,17 @@ namespace FlyComet
         }
 
         /// <summary>
-        /// Gets lstOfMessages.
+        /// Gets the pending messages of a request.
         /// </summary>
         /// 
         /// <param name="requestid">
-        /// Request id to get lstOfMessages from
+        /// Request id to get the messages of
         /// </param>
         /// 
         /// <returns>List of JMSMessage</returns>
         public static List<JMSMessage> GetPendingMessages(string requestid)
         {
-            var returnlstmessage = new List<JMSMessage>();
+            var pendingMessages = new List<JMSMessage>();
             // Each receive counts as activity and pushes back this request's expiry.
             lock (lockRequestObject)
             {
@@ -229,13 +229,13 @@ namespace FlyComet
                 {
                     // Copies into a new list before the entry is removed, so the caller owns the
                     // result and later pushes never reach it.
-                    returnlstmessage.AddRange(Messages[requestid]);
+                    pendingMessages.AddRange(Messages[requestid]);
                 }
                 // Fetching also clears the request's queue. Each message is handed out at most
                 // once, and a request with no queue gets an empty list, never null.
                 Messages.Remove(requestid);
             }
-            return returnlstmessage;
+            return pendingMessages;
         }
 
         public static void PushMessage(string strmsg)
