@@ -31,7 +31,7 @@ namespace FlyComet
             String requestId = "";
             String Channel = "";
 
-            JavaScriptSerializer js1 = new JavaScriptSerializer();
+            JavaScriptSerializer serializer = new JavaScriptSerializer();
 
             switch (_command)
             {
@@ -116,22 +116,16 @@ namespace FlyComet
 
                         waitEvent.Close();
 
-                        i = 0;
-
-                        var finalstr = js1.Serialize(messages);
-
                         lm.RequestId = requestId;
                         lm.StatusCode = (messages.Count > 0 ? 0 : 1);
                         lm.StatusDescription = (messages.Count <= 0 ? "No Data Found" : "Success");
-                        lm.Message = finalstr;
+                        lm.Message = serializer.Serialize(messages);
 
                         break;
                     }
             }
 
-            String jm = js1.Serialize(lm);
-
-            _asyncRequestState.Context.Response.Output.Write(jm);
+            _asyncRequestState.Context.Response.Output.Write(serializer.Serialize(lm));
 
             _asyncRequestState.CompleteRequest();
         }

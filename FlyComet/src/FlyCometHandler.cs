@@ -25,9 +25,8 @@ namespace FlyComet
             else
             {
                 LiveMessage lm = new LiveMessage { StatusCode = -1, StatusDescription = "FlyCometHandler: Invalid command received", Message = "" };
-                System.Web.Script.Serialization.JavaScriptSerializer js1 = new System.Web.Script.Serialization.JavaScriptSerializer();
-                string io = js1.Serialize(lm);
-                ctx.Response.Output.WriteLine(io);
+                System.Web.Script.Serialization.JavaScriptSerializer serializer = new System.Web.Script.Serialization.JavaScriptSerializer();
+                ctx.Response.Output.WriteLine(serializer.Serialize(lm));
                 ctx.Response.StatusCode = 200;
                 ctx.Response.End();
                 return null;
