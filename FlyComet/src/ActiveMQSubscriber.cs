@@ -154,7 +154,7 @@ namespace FlyComet
                         }
                     }
                 }
-                log.Error(string.Format("Cleared unused requests."));
+                log.Error("Cleared unused requests.");
             }
             catch (Exception ex)
             {
@@ -200,7 +200,7 @@ namespace FlyComet
             }
             lock (lockMessageObject)
             {
-                if (Messages.ContainsKey(requestid) != false && Messages[requestid] != null)
+                if (Messages.ContainsKey(requestid) && Messages[requestid] != null)
                 {
                     pendingMessages.AddRange(Messages[requestid]);
                 }
@@ -211,7 +211,7 @@ namespace FlyComet
 
         private static void subscriber_OnMessageReceived(string strmsg)
         {
-            log.Debug((strmsg));
+            log.Debug(strmsg);
             if (String.IsNullOrEmpty(strmsg) || RequestedTopics.Count <= 0)
                 return;
 

@@ -109,7 +109,7 @@ namespace FlyComet
                         requestId = _asyncRequestState.Context.Request["requestkey"];
                         log.Debug(string.Format("Receive request received for Requestid: {0}", requestId));
 
-                        if (String.IsNullOrEmpty(requestId) == true)
+                        if (String.IsNullOrEmpty(requestId))
                         {
                             break;
                         }

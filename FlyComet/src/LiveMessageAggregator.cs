@@ -17,7 +17,6 @@ namespace FlyComet
         static object lockMessageObject = new object();
 
         private static readonly log4net.ILog log = log4net.LogManager.GetLogger(typeof(LiveMessageAggregator).Name);
-        static bool connected = false;
         private static Timer timer = null;
 
         static LiveMessageAggregator()
@@ -156,7 +155,7 @@ namespace FlyComet
                         }
                     }
                 }
-                log.Error(String.Format("Cleared unused requests."));
+                log.Error("Cleared unused requests.");
             }
             catch (Exception ex)
             {
