@@ -68,7 +68,7 @@ namespace FlyComet.Silverlight
             control.Dispatcher.BeginInvoke(() =>
             {
                 // connect
-                HttpWebRequest request = (HttpWebRequest)WebRequest.CreateHttp(GetFlyCometHandlerUrl("connect", ""));
+                HttpWebRequest request = WebRequest.CreateHttp(GetFlyCometHandlerUrl("connect", ""));
                 request.Method = "GET";
                 request.BeginGetResponse(new AsyncCallback(GetResponseCallback), request);
             });
@@ -83,7 +83,7 @@ namespace FlyComet.Silverlight
             control.Dispatcher.BeginInvoke(() =>
             {
                 // disconnect
-                HttpWebRequest request = (HttpWebRequest)WebRequest.CreateHttp(GetFlyCometHandlerUrl("disconnect", ""));
+                HttpWebRequest request = WebRequest.CreateHttp(GetFlyCometHandlerUrl("disconnect", ""));
                 request.Method = "GET";
                 request.BeginGetResponse(new AsyncCallback(GetResponseCallback), request);
             });
@@ -99,7 +99,7 @@ namespace FlyComet.Silverlight
         {
 
             // subscribe
-            HttpWebRequest request = (HttpWebRequest)WebRequest.CreateHttp(GetFlyCometHandlerUrl("subscribe", topic));
+            HttpWebRequest request = WebRequest.CreateHttp(GetFlyCometHandlerUrl("subscribe", topic));
             request.Method = "GET";
             request.BeginGetResponse(new AsyncCallback(GetResponseCallback), request);
 
@@ -117,7 +117,7 @@ namespace FlyComet.Silverlight
             control.Dispatcher.BeginInvoke(() =>
             {
                 // callback is called when result data messages are received okay or there is problem - connection lost.
-                HttpWebRequest request = (HttpWebRequest)WebRequest.CreateHttp(GetFlyCometHandlerUrl("receive", ""));
+                HttpWebRequest request = WebRequest.CreateHttp(GetFlyCometHandlerUrl("receive", ""));
                 request.Method = "GET";
                 request.BeginGetResponse(new AsyncCallback(GetResponseCallback), request);
             });
@@ -176,13 +176,12 @@ namespace FlyComet.Silverlight
             {
                 HttpWebRequest httpRequest = (HttpWebRequest)asynchronousResult.AsyncState;
                 WebResponse webResponse = httpRequest.EndGetResponse(asynchronousResult);
-                HttpWebResponse httpWebResponse = (HttpWebResponse)webResponse;
-                Stream stream = httpWebResponse.GetResponseStream();
+                Stream stream = webResponse.GetResponseStream();
                 StreamReader readStream = new StreamReader(stream);
                 string message = readStream.ReadToEnd();
                 stream.Close();
                 readStream.Close();
-                httpWebResponse.Close();
+                webResponse.Close();
 
                 // The receive check matches "receive" anywhere in the URI, so a channel or key
                 // containing that word also matches.
